@@ -1,0 +1,19 @@
+using GALVOTO.WELVAVIO.Utilities;
+using GALVOTO.WELVAVIO.PMS;
+
+namespace GALVOTO.WELVAVIO.PMS
+{
+    /// <summary>
+    /// Passes a Command to a queue handler with its sender.
+    /// </summary>
+    public delegate void EnqueueDelegate(object sender, Command cmd);
+    public delegate void PmsRecvDelegate(object sender, EnhancedPmsMessage msg);
+    
+}
+namespace GALVOTO.WELVAVIO.Network
+{
+    /// <summary>
+    /// Raised with only the sender on a connection event.
+    /// </summary>
+    public delegate void ConnectionDelegate(object sender);
+}
