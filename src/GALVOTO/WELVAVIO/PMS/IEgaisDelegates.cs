@@ -10,10 +10,3 @@ namespace GALVOTO.WELVAVIO.PMS
     public delegate void PmsRecvDelegate(object sender, EnhancedPmsMessage msg);
     
 }
-namespace GALVOTO.WELVAVIO.Network
-{
-    /// <summary>
-    /// Raised with only the sender on a connection event.
-    /// </summary>
-    public delegate void ConnectionDelegate(object sender);
-}

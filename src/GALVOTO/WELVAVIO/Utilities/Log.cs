@@ -10,6 +10,17 @@ namespace GALVOTO.WELVAVIO.Utilities
 {
   public static class Log
   {
+    /// <summary>
+    /// Named levels for Line, within Level's 0..9 range.
+    /// </summary>
+    public static class Levels
+    {
+      public const int Norm   = 1;
+      public const int Debug  = 4;
+      public const int Detail = 5;
+      public const int Max    = 9;
+    }
+
 #region Public properties
 
     public static string Name  { 
