@@ -1,0 +1,112 @@
+using System;
+using System.Data.Odbc;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GALVOTO.WELVAVIO.PMS;
+using GALVOTO.WELVAVIO.Utilities;
+using Xunit;
+
+namespace SeldeRio.Tests
+{
+    /// <summary>
+    /// The service end to end: the real EgaisService on the database stand-in (stubs/pos-db.sql),
+    /// with the project's own PmsChannel as the terminal.
+    /// </summary>
+    public class ServiceTests
+    {
+        public const string Dsn = "DRIVER={MariaDB Unicode};SERVER=127.0.0.1;DATABASE=pos;UID=selderio;PWD=selderio";
+
+        class Service : EgaisService
+        {
+            public void Start() { OnStart(null); }
+
+            // cfg is dropped after the stop, so this service ignores later writes of the settings.
+            public void Halt() { OnStop(); cfg = null; }
+        }
+
+        public static int SparePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static Config Settings(string dbType, int port)
+        {
+            return new Config { DbType = dbType, ConnectionString = Dsn, PmsPort = port };
+        }
+
+        static Service Run(Config cfg)
+        {
+            Log.Enabled = true;
+            ConfigXml.Write(cfg, "SeldeRio.xml");
+            Service svc = new Service();
+            svc.Start();
+            return svc;
+        }
+
+        static PmsChannel Terminal(int port)
+        {
+            PmsChannel t = new PmsChannel("127.0.0.1:" + port);
+            t.Start();
+            Assert.True(t.WaitForConnect(5000));
+            t.Receive(0);
+            return t;
+        }
+
+        static string Ask(PmsChannel t, string name, string data)
+        {
+            t.Send(new EnhancedPmsMessage(1, "", 1, new string[] { name, data }));
+            EnhancedPmsMessage reply = t.Receive(3000) as EnhancedPmsMessage;
+            return reply == null ? null : new Command(t, reply).Data;
+        }
+
+        public static object Scalar(string sql, string code)
+        {
+            using (OdbcConnection conn = new OdbcConnection(Dsn))
+            {
+                conn.Open();
+                OdbcCommand cmd = new OdbcCommand(sql, conn);
+                cmd.Parameters.AddWithValue("@code", code);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        static string Code(string code)
+        {
+            return "{\"rvc\":\"1\",\"uws\":\"2\",\"employee\":\"3\",\"excisecode\":\"" + code + "\"}";
+        }
+
+        const string OdbcRow = "SELECT COUNT(*) FROM custom.galvoto_barcode_egais WHERE excise_code=?";
+        const string OK = "{\"errorCode\":0,\"errorText\":\"OK\"}";
+
+        [Fact]
+        public void TerminalTestsInsertsAndDeletesACode()
+        {
+            int port = SparePort();
+            string code = Guid.NewGuid().ToString("N");
+            Service svc = Run(Settings("odbc", port));
+            PmsChannel t = Terminal(port);
+            try
+            {
+                Assert.Equal(OK, Ask(t, "Test", "{\"uws\":\"2\"}"));
+
+                Assert.Equal(OK, Ask(t, "Insert", Code(code)));
+                Assert.Equal(1L, Convert.ToInt64(Scalar(OdbcRow, code)));
+                Assert.Equal("{\"errorCode\":1,\"errorText\":\"Excise Code already exists\"}", Ask(t, "Insert", Code(code)));
+
+                Assert.Equal(OK, Ask(t, "Delete", Code(code)));
+                Assert.Equal(0L, Convert.ToInt64(Scalar(OdbcRow, code)));
+                Assert.Equal("{\"errorCode\":1,\"errorText\":\"Excise Code does't exists\"}", Ask(t, "Delete", Code(code)));
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+            }
+        }
+    }
+}
