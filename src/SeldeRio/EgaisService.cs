@@ -212,7 +212,7 @@ namespace SeldeRio
                     if(cmd == null) break;
                     // If the database was never connected or was dropped, a reconnect is tried
                     // before each command.
-                    if(db == null) initState = DbConnection();
+                    if(db == null) initState = DbConnection() ?? new EgaisResponse().Success();
 
                     if(cmd.IsValid) {
                         Log.Line(3, "*** Command: {0}", cmd.Name);
@@ -530,7 +530,7 @@ namespace SeldeRio
             // effect without dropping the connection.
             if (cfg.DbType != earlier.DbType || cfg.ConnectionString != earlier.ConnectionString || 
                 cfg.Driver != earlier.Driver || cfg.Host != earlier.Host || 
-                cfg.Database != earlier.Database || cfg.User != earlier.User || cfg.Pass != earlier.Pass) initState = DbConnection();
+                cfg.Database != earlier.Database || cfg.User != earlier.User || cfg.Pass != earlier.Pass) initState = DbConnection() ?? new EgaisResponse().Success();
         }
     }
 }

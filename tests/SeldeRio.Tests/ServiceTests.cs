@@ -108,5 +108,31 @@ namespace SeldeRio.Tests
                 svc.Halt();
             }
         }
+
+        [Fact]
+        public void ReloadToAnotherDbTypeKeepsServing()
+        {
+            int port = SparePort();
+            string code = Guid.NewGuid().ToString("N");
+            Service svc = Run(Settings("odbc", port));
+            PmsChannel t = Terminal(port);
+            try
+            {
+                ConfigXml.Write(Settings("oracle", port), "SeldeRio.xml");
+                for (int i = 0; i < 100 && (svc.cfg == null || svc.cfg.DbType != "oracle"); i++)
+                    Thread.Sleep(100);
+                Assert.Equal("oracle", svc.cfg.DbType);
+                // The reconnect follows the new settings at once.
+                Thread.Sleep(1000);
+
+                Assert.Equal(OK, Ask(t, "Insert", Code(code)));
+                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM GALVOTO_DEV.GALVOTO_BARCODE_EGAIS WHERE EXCISE_CODE=?", code)));
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+            }
+        }
     }
 }
