@@ -3,6 +3,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
 
 namespace GALVOTO.WELVAVIO.Network
 {
@@ -333,6 +334,10 @@ namespace GALVOTO.WELVAVIO.Network
 			return false;
 		}
 
+		/// <summary>
+		/// Called both by Stop and by the receiver thread: one caller at a time
+		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void Disconnect()
 		{
 			if(wasConnected)
