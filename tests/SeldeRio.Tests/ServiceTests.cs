@@ -2,6 +2,7 @@ using System;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using GALVOTO.WELVAVIO.PMS;
 using GALVOTO.WELVAVIO.Utilities;
@@ -131,6 +132,88 @@ namespace SeldeRio.Tests
             finally
             {
                 t.Stop();
+                svc.Halt();
+            }
+        }
+
+        [Fact]
+        public void UnknownCommandIsRefusedAndEmptyDataGetsNoReply()
+        {
+            int port = SparePort();
+            Service svc = Run(Settings("odbc", port));
+            PmsChannel t = Terminal(port);
+            try
+            {
+                Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown command: Find\"}", Ask(t, "Find", "{}"));
+                Assert.Null(Ask(t, "Test", ""));
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+            }
+        }
+
+        [Fact]
+        public void UnknownDbTypeRefusesEveryCommand()
+        {
+            int port = SparePort();
+            Service svc = Run(Settings("db2", port));
+            PmsChannel t = Terminal(port);
+            try
+            {
+                Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown DB type: db2!\"}", Ask(t, "Test", "{}"));
+                Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown DB type: db2!\"}", Ask(t, "Insert", Code("22N")));
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+            }
+        }
+
+        [Fact]
+        public void PingComesBack()
+        {
+            int port = SparePort();
+            Service svc = Run(Settings("odbc", port));
+            try
+            {
+                using (TcpClient c = new TcpClient("127.0.0.1", port))
+                {
+                    byte[] ping = Encoding.GetEncoding(1251).GetBytes(new PmsEventArgs().ToString());
+                    c.ReceiveTimeout = 3000;
+                    c.GetStream().Write(ping, 0, ping.Length);
+                    Assert.True(PmsTests.Read(c.GetStream()).IsPing);
+                }
+            }
+            finally
+            {
+                svc.Halt();
+            }
+        }
+
+        [Fact]
+        public void NextChannelServesASecondTerminalAndAReconnectStopsTheOld()
+        {
+            int port = SparePort();
+            Service svc = Run(Settings("odbc", port));
+            PmsChannel t1 = Terminal(port);
+            PmsChannel t2 = null;
+            try
+            {
+                Assert.Equal(OK, Ask(t1, "Test", "{}"));
+                t2 = Terminal(port);
+                Assert.Equal(OK, Ask(t2, "Test", "{}"));
+                // Both come from 127.0.0.1, so the second is a reconnect of the first.
+                for (int i = 0; i < 30 && t1.IsConnected; i++)
+                    Thread.Sleep(100);
+                Assert.False(t1.IsConnected);
+            }
+            finally
+            {
+                t1.Stop();
+                if (t2 != null) t2.Stop();
                 svc.Halt();
             }
         }
