@@ -58,6 +58,25 @@ namespace SeldeRio.Tests
             return t;
         }
 
+        /// <summary>
+        /// Runs the service with the given DbType and one terminal connected to it, then stops both.
+        /// </summary>
+        static void Talk(string dbType, Action<Service, PmsChannel> talk)
+        {
+            int port = SparePort();
+            Service svc = Run(Settings(dbType, port));
+            PmsChannel t = Terminal(port);
+            try
+            {
+                talk(svc, t);
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+            }
+        }
+
         static string Ask(PmsChannel t, string name, string data)
         {
             t.Send(new EnhancedPmsMessage(1, "", 1, new string[] { name, data }));
@@ -87,11 +106,8 @@ namespace SeldeRio.Tests
         [Fact]
         public void TerminalTestsInsertsAndDeletesACode()
         {
-            int port = SparePort();
             string code = Guid.NewGuid().ToString("N");
-            Service svc = Run(Settings("odbc", port));
-            PmsChannel t = Terminal(port);
-            try
+            Talk("odbc", (svc, t) =>
             {
                 Assert.Equal(OK, Ask(t, "Test", "{\"uws\":\"2\"}"));
 
@@ -102,24 +118,16 @@ namespace SeldeRio.Tests
                 Assert.Equal(OK, Ask(t, "Delete", Code(code)));
                 Assert.Equal(0L, Convert.ToInt64(Scalar(OdbcRow, code)));
                 Assert.Equal("{\"errorCode\":1,\"errorText\":\"Excise Code does't exists\"}", Ask(t, "Delete", Code(code)));
-            }
-            finally
-            {
-                t.Stop();
-                svc.Halt();
-            }
+            });
         }
 
         [Fact]
         public void ReloadToAnotherDbTypeKeepsServing()
         {
-            int port = SparePort();
             string code = Guid.NewGuid().ToString("N");
-            Service svc = Run(Settings("odbc", port));
-            PmsChannel t = Terminal(port);
-            try
+            Talk("odbc", (svc, t) =>
             {
-                ConfigXml.Write(Settings("oracle", port), "SeldeRio.xml");
+                ConfigXml.Write(Settings("oracle", svc.cfg.PmsPort), "SeldeRio.xml");
                 for (int i = 0; i < 100 && (svc.cfg == null || svc.cfg.DbType != "oracle"); i++)
                     Thread.Sleep(100);
                 Assert.Equal("oracle", svc.cfg.DbType);
@@ -128,48 +136,27 @@ namespace SeldeRio.Tests
 
                 Assert.Equal(OK, Ask(t, "Insert", Code(code)));
                 Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM GALVOTO_DEV.GALVOTO_BARCODE_EGAIS WHERE EXCISE_CODE=?", code)));
-            }
-            finally
-            {
-                t.Stop();
-                svc.Halt();
-            }
+            });
         }
 
         [Fact]
         public void UnknownCommandIsRefusedAndEmptyDataGetsNoReply()
         {
-            int port = SparePort();
-            Service svc = Run(Settings("odbc", port));
-            PmsChannel t = Terminal(port);
-            try
+            Talk("odbc", (svc, t) =>
             {
                 Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown command: Find\"}", Ask(t, "Find", "{}"));
                 Assert.Null(Ask(t, "Test", ""));
-            }
-            finally
-            {
-                t.Stop();
-                svc.Halt();
-            }
+            });
         }
 
         [Fact]
         public void UnknownDbTypeRefusesEveryCommand()
         {
-            int port = SparePort();
-            Service svc = Run(Settings("db2", port));
-            PmsChannel t = Terminal(port);
-            try
+            Talk("db2", (svc, t) =>
             {
                 Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown DB type: db2!\"}", Ask(t, "Test", "{}"));
                 Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown DB type: db2!\"}", Ask(t, "Insert", Code("22N")));
-            }
-            finally
-            {
-                t.Stop();
-                svc.Halt();
-            }
+            });
         }
 
         [Fact]
