@@ -166,7 +166,12 @@ namespace SeldeRio.Tests
             Service svc = Run(Settings("odbc", port));
             try
             {
-                using (TcpClient c = new TcpClient("127.0.0.1", port))
+                // The first channel starts listening on its own thread, a moment after the start.
+                TcpClient c = null;
+                for (int i = 0; c == null; i++)
+                    try { c = new TcpClient("127.0.0.1", port); }
+                    catch (SocketException) when (i < 30) { Thread.Sleep(100); }
+                using (c)
                 {
                     byte[] ping = Encoding.GetEncoding(1251).GetBytes(new PmsEventArgs().ToString());
                     c.ReceiveTimeout = 3000;
