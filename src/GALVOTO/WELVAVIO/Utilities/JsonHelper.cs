@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
 namespace GALVOTO.WELVAVIO.Utilities
 {
     /// <summary>
-    /// Minimal flat JSON reader and writer for derived response and request types. Values are
-    /// neither escaped nor unescaped.
+    /// Minimal flat JSON reader and writer for derived response and request types. String values
+    /// are escaped when written but not unescaped when read.
     /// </summary>
     public abstract class JsonHelper
     {
@@ -44,8 +45,9 @@ namespace GALVOTO.WELVAVIO.Utilities
             {
                 switch (s[c])
                 {
-                    // Escaped quotes inside strings are not recognised, so a value holding \"
-                    // flips the quote state.
+                    // Inside a string a backslash escapes the next character, so a value holding \"
+                    // keeps the quote state.
+                    case '\\': if (str_quotes) c++; break;
                     case '"': str_quotes = !str_quotes; break;
                     case '[': if (!str_quotes) sqrc++; break;
                     case ']': if (!str_quotes) sqrc--; break;
@@ -100,12 +102,13 @@ namespace GALVOTO.WELVAVIO.Utilities
         protected string[] GetArrayElements(string str) {return Split(TrimArray(GetValue(str)));}
         protected string GetString(string str) { return GetValue(str); }
         /// <summary>
-        /// The parse helpers use the current culture and throw on malformed values.
+        /// The parse helpers throw on malformed values. Fractions are read with the invariant culture,
+        /// as the writer puts them, and the other values with the current culture.
         /// </summary>
         protected int GetInt(string str) { return int.Parse(GetValue(str)); }
         protected long GetLong(string str) { return long.Parse(GetValue(str)); }
-        protected double GetDouble(string str) { return double.Parse(GetValue(str)); }
-        protected decimal GetDecimal(string str) { return decimal.Parse(GetValue(str)); }
+        protected double GetDouble(string str) { return double.Parse(GetValue(str), CultureInfo.InvariantCulture); }
+        protected decimal GetDecimal(string str) { return decimal.Parse(GetValue(str), CultureInfo.InvariantCulture); }
         protected decimal GetCurrency(string str) { return Currency.ToDecimal(GetValue(str)); }
         protected DateTime GetDateTime(string str) { return DateTime.Parse(GetValue(str)); }
         protected DateTime GetDateTime(string str, string format) { return DateTime.ParseExact(GetValue(str), format, null); }
@@ -116,15 +119,15 @@ namespace GALVOTO.WELVAVIO.Utilities
 
         protected void JsonInit() { json.Length = 0; }
         /// <summary>
-        /// A null value is written as JSON null; any other string goes in raw, so quotes inside it
-        /// break the output.
+        /// A null value is written as JSON null; in any other string backslashes and quotes are
+        /// escaped.
         /// </summary>
         protected void AddValue(string name, string value)
         {
             if (json.Length > 0)
                 json.Append(',');
             if (value != null)
-                json.AppendFormat(null, "\"{0}\":\"{1}\"", name, value);
+                json.AppendFormat(null, "\"{0}\":\"{1}\"", name, value.Replace("\\", "\\\\").Replace("\"", "\\\""));
             else
                 json.AppendFormat(null, "\"{0}\":null", name);
         }
@@ -165,8 +168,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         }
 
         /// <summary>
-        /// A null element leaves an empty slot, as in [1,,3], which is not valid JSON. Elements are
-        /// written through ToString without quoting.
+        /// A null element is written as null. Elements are written through ToString without quoting.
         /// </summary>
         protected void AddArray(string name, object[] array)
         {
@@ -181,6 +183,8 @@ namespace GALVOTO.WELVAVIO.Utilities
                 first = false;
                 if (obj != null)
                     json.AppendFormat(null, "{0}", obj.ToString());
+                else
+                    json.Append("null");
             }
             json.Append(']');
         }
