@@ -47,6 +47,21 @@ namespace SeldeRio.Tests
         }
 
         [Fact]
+        public void LineLoggedAfterAFlushIsKeptWhileTheWriterWaits()
+        {
+            string file = NewLog();
+            for (int i = 0; i < 1000; i++)
+                Log.Line(1, "before {0}", i);
+            Log.Flush();
+            // A folder can't be opened as the log: the writer pauses 5 s, past the flush's 1 s.
+            Log.Name = Directory.CreateDirectory(file + ".d.log").FullName;
+            Log.Line(1, "after");
+            Thread.Sleep(1500);
+            Log.Name = file;
+            WaitFor(file, "after");
+        }
+
+        [Fact]
         public void PastRotateSizeTheFileMovesToTheNameEndingIn0()
         {
             string file = NewLog();

@@ -155,7 +155,6 @@ namespace GALVOTO.WELVAVIO.Utilities
         if(log_queue.Count == 0) log_event.WaitOne();
         if(log_queue.Count > 0) {
           try {
-            sb.Length = 0;
             long length = 0;
             while(log_queue.Count > 0) {
               if(log_queue.Count > queue_len) queue_len = log_queue.Count;
@@ -184,9 +183,13 @@ namespace GALVOTO.WELVAVIO.Utilities
             }
             if(sw != null) sw.Close();
             sw = null;
+            sb.Length = 0;
           }
           catch {
-            // If the file cannot be opened or written, the writer pauses 5 s before trying again.
+            // If the file cannot be opened or written, the writer closes it and pauses 5 s before
+            // trying again with the lines it holds.
+            try { if(sw != null) sw.Close(); } catch { }
+            sw = null;
             Thread.Sleep(5000);
           }
         }
@@ -230,6 +233,7 @@ namespace GALVOTO.WELVAVIO.Utilities
     private static void StopLogWriter()
     {
       log_running = false;
+      log_event.Set();
       if (log_thread != null) {
         if(log_thread.Join(1000) == false) log_thread.Abort();
         log_thread = null;
@@ -245,10 +249,11 @@ namespace GALVOTO.WELVAVIO.Utilities
           log_thread.Priority = ThreadPriority.Highest;
           log_event.Set();
           // The timer clears the queue after one second, so Flush never waits longer than that on
-          // a stalled writer.
-          TimerCallback timerDelegate = new TimerCallback(o => log_queue.Clear());
+          // a stalled writer; it is cancelled once the queue is drained.
+          TimerCallback timerDelegate = new TimerCallback(o => { lock(log_queue) log_queue.Clear(); });
           Timer       timer = new Timer(timerDelegate, null, 1000, Timeout.Infinite);
           while(log_queue.Count > 0) Thread.Sleep(0);
+          timer.Dispose();
           log_thread.Priority = priority;
         }
       }
