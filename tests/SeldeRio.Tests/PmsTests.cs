@@ -87,6 +87,10 @@ namespace SeldeRio.Tests
                     Assert.Null(client.Receive(200));
                     peer.ReceiveTimeout = 5000;
                     Assert.True(Read(peer.GetStream()).IsPing);
+                    // Zero turns pinging off.
+                    client.PingInterval = 0;
+                    peer.ReceiveTimeout = 1500;
+                    Assert.Throws<IOException>(() => peer.GetStream().ReadByte());
                 }
             }
             finally

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using GALVOTO.WELVAVIO.PMS;
 using GALVOTO.WELVAVIO.Utilities;
 using Xunit;
@@ -53,7 +54,8 @@ namespace SeldeRio.Tests
         {
             PmsChannel t = new PmsChannel("127.0.0.1:" + port);
             t.Start();
-            Assert.True(t.WaitForConnect(5000));
+            // A connect before the next channel listens is refused, and tried again after 5 s.
+            Assert.True(t.WaitForConnect(10000));
             t.Receive(0);
             return t;
         }
@@ -77,10 +79,18 @@ namespace SeldeRio.Tests
             }
         }
 
+        /// <summary>
+        /// Sends a command and waits for its reply, taken as the service takes messages: from RecvEvent.
+        /// </summary>
         static string Ask(PmsChannel t, string name, string data)
         {
+            EnhancedPmsMessage reply = null;
+            ManualResetEvent got = new ManualResetEvent(false);
+            PmsRecvDelegate take = (s, m) => { reply = m; got.Set(); };
+            t.RecvEvent += take;
             t.Send(new EnhancedPmsMessage(1, "", 1, new string[] { name, data }));
-            EnhancedPmsMessage reply = t.Receive(3000) as EnhancedPmsMessage;
+            got.WaitOne(3000);
+            t.RecvEvent -= take;
             return reply == null ? null : new Command(t, reply).Data;
         }
 
@@ -146,6 +156,11 @@ namespace SeldeRio.Tests
             {
                 Assert.Equal("{\"errorCode\":1,\"errorText\":\"Unknown command: Find\"}", Ask(t, "Find", "{}"));
                 Assert.Null(Ask(t, "Test", ""));
+                // The replies above came while no Receive waited; the next Receive waits for its own.
+                Task<PmsEventArgs> next = Task.Run(() => t.Receive(3000));
+                Thread.Sleep(300);
+                t.Send(new EnhancedPmsMessage(1, "", 1, new string[] { "Test", "{}" }));
+                Assert.NotNull(next.Result);
             });
         }
 

@@ -114,6 +114,7 @@ namespace GALVOTO.WELVAVIO.Network
 		/// </summary>
 		public bool IsConnected
 		{
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			get
 			{
 				if(tcp==null)
@@ -441,7 +442,8 @@ namespace GALVOTO.WELVAVIO.Network
 						DisconnectAndWait();
 					else if(!SteadyServer)
 						break;
-					DisconnectAndWait();
+					else
+						DisconnectAndWait();
 				}
 			}
 			logger(1,"Receiver thread stopped");

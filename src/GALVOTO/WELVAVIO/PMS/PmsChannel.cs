@@ -55,7 +55,12 @@ namespace GALVOTO.WELVAVIO.PMS
 			{
 				ping_interval=value;
 				if(timer!=null)
-					timer.Interval=ping_interval*1000;
+				{
+					if(ping_interval>0)
+						timer.Interval=ping_interval*1000;
+					else
+						OnDisconnect(this);
+				}
 				else
 				{
 					if(ping_interval>0 && IsConnected)
@@ -226,7 +231,9 @@ namespace GALVOTO.WELVAVIO.PMS
 				{
 					if(IsTcpClient)
 					{
-						if(timer!=null)timer.Interval = ping_interval*1000;
+						// The reader thread may drop the timer meanwhile
+						System.Timers.Timer t=timer;
+						if(t!=null)t.Interval = ping_interval*1000;
 					}
 
 					string tmp = msg.ToString();
@@ -251,6 +258,8 @@ namespace GALVOTO.WELVAVIO.PMS
 			emsg=null;
 			if(waitRecv==null)
 				waitRecv = new AutoResetEvent(false);
+			else
+				waitRecv.Reset();
 
 			if(!waitRecv.WaitOne(timeout,false))
 				return null;
