@@ -48,6 +48,20 @@ namespace SeldeRio.Tests
             }
         }
 
+        [Fact]
+        public void WriteThatCannotSaveThrows()
+        {
+            string file = Path.Combine(Path.GetDirectoryName(NewFile()), "missing", "SeldeRio.xml");
+            try
+            {
+                Assert.Throws<DirectoryNotFoundException>(() => ConfigXml.Write(new Config(), file));
+            }
+            finally
+            {
+                ConfigXml.LastError = null;
+            }
+        }
+
         [Theory]
         [InlineData(80, -1, 0, 5199, 0, 1)]
         [InlineData(70000, 400, 5, 5199, 300, 5)]

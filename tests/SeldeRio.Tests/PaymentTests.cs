@@ -11,11 +11,11 @@ namespace SeldeRio.Tests
     {
         // Tender 5 pays 100.00 for three items, no discount or service charge, 10.00 tax; check 1234
         // of revenue centre 2, guest 3, opened 13.12.2026 12:34:56, 15.00 paid before.
-        static PmsPaymentMessage Posting(bool room)
+        static PmsPaymentMessage Posting(bool room, string amount = "100.00")
         {
             List<string> fld = new List<string> { "IFC_CHG_PST" };
             fld.AddRange(room ? new string[] { "1201", "IVANOV", "S" } : new string[] { "", "" });
-            fld.AddRange(new string[] { "5", "100.00", "3", "33.33", "33.33", "33.34", "0", "0", "1", "10.00",
+            fld.AddRange(new string[] { "5", amount, "3", "33.33", "33.33", "33.34", "0", "0", "1", "10.00",
                 "1234", "", "", "2", "3", "20261213", "12:34:56", "15.00" });
             EnhancedPmsMessage msg = new EnhancedPmsMessage(1, "", 1, fld.ToArray());
             return new PmsPaymentMessage(new CultureInfo("en-US"), new CultureInfo("en-US"), msg, false);
@@ -36,6 +36,12 @@ namespace SeldeRio.Tests
             Assert.Equal(new DateTime(2026, 12, 13, 12, 34, 56), pay.ChkOpen);
             Assert.Equal(15.00m, pay.PrevPay);
             Assert.Equal(pay.Fields.Length - 8, pay.Tail);
+        }
+
+        [Fact]
+        public void MalformedAmountIsRefused()
+        {
+            Assert.Throws<FormatException>(() => Posting(true, "1O0.00"));
         }
 
         [Fact]

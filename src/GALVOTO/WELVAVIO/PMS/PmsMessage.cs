@@ -109,7 +109,7 @@ namespace GALVOTO.WELVAVIO.PMS
         {
             enhanced = false;
             string[] ss = msg.Split(new char[] { '\x001', '\x002', '\x003' });
-            if (ss.Length >= 2 || (ss[0].Length == 0 && ss.Length >= 3))
+            if ((ss[0].Length > 0 && ss.Length >= 2) || ss.Length >= 3)
             {
                 if (ss[0].Length == 0)
                 {

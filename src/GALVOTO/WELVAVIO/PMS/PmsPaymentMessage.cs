@@ -169,6 +169,7 @@ namespace GALVOTO.WELVAVIO.PMS
 				catch(Exception ex)
 				{
 					Log.Line(1,"!!! InitPmsFields: {0}",ex.Message);
+					throw;
 				}
 			}
 		}

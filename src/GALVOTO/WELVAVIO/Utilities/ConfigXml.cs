@@ -180,7 +180,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         }
         /// <summary>
         /// Overwrites the file in full. Serializing with an empty namespace entry leaves out the
-        /// default xsi/xsd declarations. Every failure is silently ignored.
+        /// default xsi/xsd declarations. A failure is kept in LastError and thrown to the caller.
         /// </summary>
         static void WriteOrCreate(ConfigXml cfg, string file)
         {
@@ -198,7 +198,11 @@ namespace GALVOTO.WELVAVIO.Utilities
                     tr.Close();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                throw;
+            }
         }
 
         /// <summary>
@@ -229,9 +233,10 @@ namespace GALVOTO.WELVAVIO.Utilities
                         s.AppendFormat(aaa, "{0} = {1}\n", mi.Name, pi.GetValue(obj, null).ToString());
                 }
             }
-            // Drops the trailing newline. With no non-null members the builder is empty, and this
-            // throws.
-            s.Length--;
+            // Drops the trailing newline. With no non-null members the builder is empty, and so is
+            // the result.
+            if (s.Length > 0)
+                s.Length--;
             return s.ToString();
         }
     }
