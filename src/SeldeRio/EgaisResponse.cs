@@ -35,7 +35,7 @@ namespace SeldeRio
         /// <summary>
         /// Есть ли предупреждение о процедуре?
         /// </summary>
-        public bool IsWarning { get { return ErrorCode == 0 || (!string.IsNullOrEmpty(ErrorText) && ErrorText != "OK"); } }
+        public bool IsWarning { get { return ErrorCode == 0 && (!string.IsNullOrEmpty(ErrorText) && ErrorText != "OK"); } }
 
         /// <summary>
         /// Есть ли ошибка при выполнении команды?

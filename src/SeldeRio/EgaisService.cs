@@ -212,7 +212,7 @@ namespace SeldeRio
                     if(cmd == null) break;
                     // If the database was never connected or was dropped, a reconnect is tried
                     // before each command.
-                    if(db == null) initState = DbConnection() ?? new EgaisResponse().Success();
+                    if(db == null || (initState != null && initState.IsError)) initState = DbConnection() ?? new EgaisResponse().Success();
 
                     if(cmd.IsValid) {
                         Log.Line(3, "*** Command: {0}", cmd.Name);
@@ -444,7 +444,7 @@ namespace SeldeRio
             try {
               int res = WTSEnumerateSessions(IntPtr.Zero, 0, 1, ref sessionInfo, ref sessions);
               if(res != 0) {
-                  Int64 current = (int)sessionInfo;
+                  Int64 current = (Int64)sessionInfo;
                   for (int i = 0; i < sessions; i++)
                   {
                       WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(WTS_SESSION_INFO));
@@ -504,15 +504,16 @@ namespace SeldeRio
             
             Log.Line(1, "Config changed:");
             Config earlier = cfg;
-            cfg = null;
+            Config read = null;
             // The file may still be mid-write when the change event fires, so the read is retried
-            // up to 100 times, 10 ms apart, for about 1 s in all.
+            // up to 100 times, 10 ms apart, for about 1 s in all. Other threads keep the earlier
+            // settings meanwhile.
             for ( int i = 0; i < 100; i++ ) {
                 System.Threading.Thread.Sleep(10);
-                cfg = (Config)ConfigXml.Read(typeof(Config), "SeldeRio.xml");
-                if (cfg != null) break;
+                read = (Config)ConfigXml.Read(typeof(Config), "SeldeRio.xml");
+                if (read != null) break;
             }
-            if(cfg == null) { 
+            if(read == null) { 
                 if (string.IsNullOrEmpty(ConfigXml.LastError) == false) {
                     Log.Line(1, "ConfigXML: {0}", ConfigXml.LastError);
                     ConfigXml.LastError = null;
@@ -522,7 +523,8 @@ namespace SeldeRio
                 return; 
             }
             
-            cfg.Verify();
+            read.Verify();
+            cfg = read;
             if (cfg.Logger.LogLevel != earlier.Logger.LogLevel && Log.Level != earlier.Logger.LogLevel) Log.Line(1, "New LogLevel: {0}", Log.Level);
             if(cfg.PmsPort != earlier.PmsPort) Log.Line(1, "New PmsPort: {0}", cfg.PmsPort);
 

@@ -74,6 +74,7 @@ namespace SeldeRio
 
                 try
                 {
+                    if (conn != null) conn.Dispose();
                     conn = new OdbcConnection(connStr);
                     conn.Open();
                     if (conn.State != System.Data.ConnectionState.Open)

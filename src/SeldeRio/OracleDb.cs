@@ -79,6 +79,7 @@ namespace SeldeRio
 
                 try
                 {
+                    if (conn != null) conn.Dispose();
                     conn = new OdbcConnection(connString);
                     conn.Open();
 

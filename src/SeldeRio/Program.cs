@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.ServiceProcess;
+using GALVOTO.WELVAVIO.Utilities;
 
 namespace SeldeRio
 {
@@ -19,9 +20,12 @@ namespace SeldeRio
             }
             catch (Exception e)
             {
-                // Startup errors are shown in a message box, which is only seen when run
-                // interactively.
-                MessageBox.Show(e.Message, "SeldeRio.Run");
+                // Startup errors are logged, and shown in a message box only when run
+                // interactively, where one can be seen.
+                Log.Line(1, "!!! Main Exception:\r\n{0}", e);
+                Log.Close();
+                if (Environment.UserInteractive)
+                    MessageBox.Show(e.Message, "SeldeRio.Run");
             }
         }
     }

@@ -62,6 +62,8 @@ namespace SeldeRio.Tests
         public void ResponsesGiveTheJsonTheTerminalReads()
         {
             Assert.Equal("{\"errorCode\":0,\"errorText\":\"OK\"}", new EgaisResponse().Success().ToString());
+            Assert.False(new EgaisResponse().Success().IsWarning);
+            Assert.True(new EgaisResponse().Warning("Low stock").IsWarning);
             Assert.Equal("{\"errorCode\":2,\"errorText\":\"No table t\"}", new EgaisResponse().Error(2, "No table {0}", "t").ToString());
             Assert.Equal("{\"errorCode\":-1,\"errorText\":\"Failed!\"}", EgaisResponse.Err(-1, "{0}!", "Failed"));
             // Quotes and backslashes in a text, as in a command's name, are escaped.

@@ -100,7 +100,7 @@ namespace SeldeRio.Tests
             {
                 conn.Open();
                 OdbcCommand cmd = new OdbcCommand(sql, conn);
-                cmd.Parameters.AddWithValue("@code", code);
+                if (code != null) cmd.Parameters.AddWithValue("@code", code);
                 return cmd.ExecuteScalar();
             }
         }
@@ -147,6 +147,30 @@ namespace SeldeRio.Tests
                 Assert.Equal(OK, Ask(t, "Insert", Code(code)));
                 Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM GALVOTO_DEV.GALVOTO_BARCODE_EGAIS WHERE EXCISE_CODE=?", code)));
             });
+        }
+
+        [Fact]
+        public void ConnectThatFailedAtStartIsTriedAgainBeforeTheNextCommand()
+        {
+            // The database custom lacks the sysobjects view that the connect reads, until it is made.
+            Scalar("DROP VIEW IF EXISTS custom.sysobjects", null);
+            int port = SparePort();
+            Config cfg = Settings("odbc", port);
+            cfg.ConnectionString = Dsn.Replace("DATABASE=pos", "DATABASE=custom");
+            Service svc = Run(cfg);
+            PmsChannel t = Terminal(port);
+            try
+            {
+                Assert.StartsWith("{\"errorCode\":-7,", Ask(t, "Test", "{}"));
+                Scalar("CREATE VIEW custom.sysobjects AS SELECT * FROM pos.sysobjects", null);
+                Assert.Equal(OK, Ask(t, "Test", "{}"));
+            }
+            finally
+            {
+                t.Stop();
+                svc.Halt();
+                Scalar("DROP VIEW IF EXISTS custom.sysobjects", null);
+            }
         }
 
         [Fact]
