@@ -45,8 +45,8 @@ namespace GALVOTO.WELVAVIO.Utilities
             {
                 switch (s[c])
                 {
-                    // Inside a string a backslash escapes the next character, so a value holding \"
-                    // keeps the quote state.
+                    // Inside a string a backslash escapes the next character, so a value
+                    // holding \" keeps the quote state.
                     case '\\': if (str_quotes) c++; break;
                     case '"': str_quotes = !str_quotes; break;
                     case '[': if (!str_quotes) sqrc++; break;
@@ -102,8 +102,8 @@ namespace GALVOTO.WELVAVIO.Utilities
         protected string[] GetArrayElements(string str) {return Split(TrimArray(GetValue(str)));}
         protected string GetString(string str) { return GetValue(str); }
         /// <summary>
-        /// The parse helpers throw on malformed values. Fractions are read with the invariant culture,
-        /// as the writer puts them, and the other values with the current culture.
+        /// The parse helpers throw on malformed values. Fractions are read with the invariant
+        /// culture, as the writer puts them, and the other values with the current culture.
         /// </summary>
         protected int GetInt(string str) { return int.Parse(GetValue(str)); }
         protected long GetLong(string str) { return long.Parse(GetValue(str)); }
