@@ -65,9 +65,13 @@ namespace SeldeRio.Tests
         /// </summary>
         static void Talk(string dbType, Action<Service, PmsChannel> talk)
         {
-            int port = SparePort();
-            Service svc = Run(Settings(dbType, port));
-            PmsChannel t = Terminal(port);
+            Talk(Settings(dbType, SparePort()), talk);
+        }
+
+        static void Talk(Config cfg, Action<Service, PmsChannel> talk)
+        {
+            Service svc = Run(cfg);
+            PmsChannel t = Terminal(cfg.PmsPort);
             try
             {
                 talk(svc, t);
@@ -154,23 +158,15 @@ namespace SeldeRio.Tests
         {
             // The database custom lacks the sysobjects view that the connect reads, until it is made.
             Scalar("DROP VIEW IF EXISTS custom.sysobjects", null);
-            int port = SparePort();
-            Config cfg = Settings("odbc", port);
+            Config cfg = Settings("odbc", SparePort());
             cfg.ConnectionString = Dsn.Replace("DATABASE=pos", "DATABASE=custom");
-            Service svc = Run(cfg);
-            PmsChannel t = Terminal(port);
-            try
+            Talk(cfg, (svc, t) =>
             {
                 Assert.StartsWith("{\"errorCode\":-7,", Ask(t, "Test", "{}"));
                 Scalar("CREATE VIEW custom.sysobjects AS SELECT * FROM pos.sysobjects", null);
                 Assert.Equal(OK, Ask(t, "Test", "{}"));
-            }
-            finally
-            {
-                t.Stop();
-                svc.Halt();
-                Scalar("DROP VIEW IF EXISTS custom.sysobjects", null);
-            }
+            });
+            Scalar("DROP VIEW custom.sysobjects", null);
         }
 
         [Fact]
