@@ -519,7 +519,6 @@ namespace SeldeRio
                     ConfigXml.LastError = null;
                 }
                 // If every read fails, the previous configuration is kept.
-                cfg = earlier;
                 return; 
             }
             
