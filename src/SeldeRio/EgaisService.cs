@@ -102,6 +102,9 @@ namespace SeldeRio
                 System.IO.Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName));
                 Log.Line(1, "{0} version: {1}", progInfo, Assembly.GetExecutingAssembly().GetName().Version);
                 Log.Line(1, "LogLevel={0}", Log.Level);
+                // Without settings there is no port to serve, so the start fails with the reason
+                // before any thread is started.
+                if (cfg == null)  throw new InvalidOperationException(initState.ErrorText);
 
                 mainQueue = new CommandQueue();
                 running = true;
