@@ -212,7 +212,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         public static string ToString(object obj)
         {
             var s = new StringBuilder();
-            System.Globalization.CultureInfo aaa = new System.Globalization.CultureInfo("ru-RU");
+            System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo("ru-RU");
             foreach (MemberInfo mi in obj.GetType().GetMembers())
             {
                 if (mi.MemberType == MemberTypes.Field)
@@ -221,16 +221,16 @@ namespace GALVOTO.WELVAVIO.Utilities
                     if (fi.GetValue(obj) != null)
                     {
                         if (fi.GetValue(obj).GetType().IsPrimitive)
-                            s.AppendFormat(aaa, "{0} = {1}\n", mi.Name, fi.GetValue(obj).ToString());
+                            s.AppendFormat(ci, "{0} = {1}\n", mi.Name, fi.GetValue(obj).ToString());
                         else
-                            s.AppendFormat(aaa, "{0}: {1}\n", mi.Name, fi.GetValue(obj).ToString());
+                            s.AppendFormat(ci, "{0}: {1}\n", mi.Name, fi.GetValue(obj).ToString());
                     }
                 }
                 if (mi.MemberType == MemberTypes.Property)
                 {
                     var pi = mi as PropertyInfo;
                     if (pi.GetValue(obj, null) != null)
-                        s.AppendFormat(aaa, "{0} = {1}\n", mi.Name, pi.GetValue(obj, null).ToString());
+                        s.AppendFormat(ci, "{0} = {1}\n", mi.Name, pi.GetValue(obj, null).ToString());
                 }
             }
             // Drops the trailing newline. With no non-null members the builder is empty, and so is
