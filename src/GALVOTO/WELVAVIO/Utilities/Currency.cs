@@ -96,7 +96,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         /// <summary>
         /// Метод преобразует число из строкового в <see cref="decimal"/> представление.
         /// Делимитер в строке может быть как "точка", так и "запятая" - независимо от текущего
-        /// значения <chamref name="Currency.DecimalSeparator"/>.
+        /// значения <see cref="Currency.DecimalSeparator"/>.
         /// При ошибке преобразования возвращает 0 (ровно 0).
         /// </summary>
         /// <param name="str">Исходное строковое представление числа</param>
@@ -133,7 +133,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         /// <summary>
         /// Метод преобразует число из строкового в <see cref="double"/> представление.
         /// Делимитер в строке может быть как "точка", так и "запятая" - независимо от текущего
-        /// значения <chamref name="Currency.DecimalSeparator"/>.
+        /// значения <see cref="Currency.DecimalSeparator"/>.
         /// При ошибке преобразования возвращает 0 (ровно 0).
         /// </summary>
         /// <param name="str">Исходное строковое представление числа</param>
@@ -243,9 +243,9 @@ namespace GALVOTO.WELVAVIO.Utilities
             // Adding or subtracting 0.5 before the truncating cast gives half-away-from-zero
             // rounding. For example, 2.345 times 100 plus 0.5 gives 235.
             if (val >= 0m)
-                return (long)(val * (decimal)Math.Pow(10.0, (double)dp) + 0.5m);
+                return (long)(val * (decimal)Math.Pow(10.0, dp) + 0.5m);
             else
-                return (long)(val * (decimal)Math.Pow(10.0, (double)dp) - 0.5m);
+                return (long)(val * (decimal)Math.Pow(10.0, dp) - 0.5m);
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace GALVOTO.WELVAVIO.Utilities
         /// <returns>10й представление исходного числа</returns>
         public static decimal FromMDE(long val)
         {
-            return val / (decimal)Math.Pow(10.0, (double)dp);
+            return val / (decimal)Math.Pow(10.0, dp);
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace GALVOTO.WELVAVIO.Utilities
                 val = Convert.ToInt64(str);
             }
             catch { }
-            return val / (decimal)Math.Pow(10.0, (double)dp);
+            return val / (decimal)Math.Pow(10.0, dp);
         }
         #endregion
     }
