@@ -416,7 +416,7 @@ namespace SeldeRio
           PmsChannel src = sender as PmsChannel;
           
           for (int i = 0; i < mic.Length; i++) {
-            if(((object)mic[i]) != ((object)src) && mic[i].PeerAddress == src.PeerAddress)        mic[i].Stop();
+            if(mic[i] != src && mic[i].PeerAddress == src.PeerAddress)        mic[i].Stop();
           }
 
           for (int i = 0; i < mic.Length; i++) {
