@@ -16,7 +16,7 @@ namespace SeldeRio
 
         public EgaisResponse Connect(Config cfg)
         {
-            Log.Line(1, "Database is Oracle");
+            Log.Line(Log.Levels.Norm, "Database is Oracle");
             this.cfg = cfg;
 
             return Connect();
@@ -49,7 +49,7 @@ namespace SeldeRio
                     if (String.IsNullOrEmpty(host))
                         host = "127.0.0.1";
 
-                    Log.Line(1, "Connect to Oracle using: Driver={0} Host={1} Database={2} Login={3}/{4}", 
+                    Log.Line(Log.Levels.Norm, "Connect to Oracle using: Driver={0} Host={1} Database={2} Login={3}/{4}", 
                         cfg.Driver, host, cfg.Database, cfg.User, "***");
 
                     // The braces are doubled so String.Format emits literal braces around the
@@ -63,7 +63,7 @@ namespace SeldeRio
             else if (!String.IsNullOrEmpty(cfg.ConnectionString))
             {
                 connString = cfg.ConnectionString.Trim();
-                Log.Line(1, "Connect to Oracle using the Connection string");
+                Log.Line(Log.Levels.Norm, "Connect to Oracle using the Connection string");
             }
             else
                 res = new EgaisResponse(-4, "Connection parameters is empty!");
@@ -87,7 +87,7 @@ namespace SeldeRio
                         res = new EgaisResponse(-6, "Can't connect to database!");
                     else
                     {
-                        Log.Line(1, "Oracle DB is Connected. Server version: {0}", conn.ServerVersion);
+                        Log.Line(Log.Levels.Norm, "Oracle DB is Connected. Server version: {0}", conn.ServerVersion);
 
                         // A null scalar means the table is not in the catalogue yet, so the schema
                         // objects below are created once, on the first successful connection.
@@ -96,7 +96,7 @@ namespace SeldeRio
                         if (cmd.ExecuteScalar() == null)
                         { // create a new table GALVOTO_DEV.GALVOTO_BARCODE_EGAIS
 
-                            Log.Line(1, "Create new table GALVOTO_DEV.GALVOTO_BARCODE_EGAIS");
+                            Log.Line(Log.Levels.Norm, "Create new table GALVOTO_DEV.GALVOTO_BARCODE_EGAIS");
 
                             cmd.CommandText = "CREATE TABLE GALVOTO_DEV.GALVOTO_BARCODE_EGAIS (EGAIS_SEQ NUMBER(10) NOT NULL,RVC NUMBER(6) NOT NULL,UWS NUMBER(6) NOT NULL,EMPL NUMBER(10) NOT NULL,DATETIME TIMESTAMP DEFAULT CURRENT_TIMESTAMP,EXCISE_CODE VARCHAR2(150))";
                             cmd.ExecuteNonQuery();
@@ -130,7 +130,7 @@ namespace SeldeRio
                 }
                 catch (Exception e)
                 {
-                    Log.Line(1, "{0}", e.ToString());
+                    Log.Line(Log.Levels.Norm, "{0}", e.ToString());
                     // Only the first line of a multi-line driver message is returned to the
                     // caller; the full exception is in the log.
                     return new EgaisResponse(-7, e.Message.Split('\r')[0]);
@@ -138,7 +138,7 @@ namespace SeldeRio
             }
 
             if (res != null)
-                Log.Line(1, res.ErrorText);
+                Log.Line(Log.Levels.Norm, res.ErrorText);
 
             return res;
         }
@@ -151,7 +151,7 @@ namespace SeldeRio
                     conn.Close();
 
                 conn.Dispose(); conn = null;
-                Log.Line(1, "Oracle DB was Disconnected");
+                Log.Line(Log.Levels.Norm, "Oracle DB was Disconnected");
             }
         }
 
@@ -169,7 +169,7 @@ namespace SeldeRio
             try { res = TryInsert(req); }
             catch (Exception E)
             {  // try once more
-                Log.Line(1, "!!! {0}", E.Message);
+                Log.Line(Log.Levels.Norm, "!!! {0}", E.Message);
                 Disconnect();
                 res = Connect();
                 if (res != null || conn == null)
@@ -178,7 +178,7 @@ namespace SeldeRio
                 try { res = TryInsert(req); }
                 catch (Exception E2)
                 {
-                    Log.Line(1, "!!! {0}", E2.Message);
+                    Log.Line(Log.Levels.Norm, "!!! {0}", E2.Message);
                     Disconnect();
                     // Code 2 reports a database failure after the retry, unlike code 1 for a
                     // duplicate code.
@@ -198,7 +198,7 @@ namespace SeldeRio
             EgaisResponse res = null;
             OdbcCommand cmd = null;
 
-            Log.Line(4, "Insert: {0}", req.ExiseCode);
+            Log.Line(Log.Levels.Debug, "Insert: {0}", req.ExiseCode);
 
             cmd = new OdbcCommand("SELECT EGAIS_SEQ FROM GALVOTO_DEV.GALVOTO_BARCODE_EGAIS WHERE EXCISE_CODE=?", conn);
             // A null code is matched as an empty string, the same value the insert stores.
@@ -213,7 +213,7 @@ namespace SeldeRio
                 cmd.Parameters.AddWithValue("@empl", req.Employee ?? "");
                 cmd.Parameters.AddWithValue("@code", req.ExiseCode ?? "");
             
-                Log.Line(5, "{0}", cmd.CommandText);
+                Log.Line(Log.Levels.Detail, "{0}", cmd.CommandText);
 
                 cmd.ExecuteNonQuery();
                 res = new EgaisResponse().Success();
@@ -239,7 +239,7 @@ namespace SeldeRio
             try { res = TryDelete(req); }
             catch (Exception E) 
             {  // try once more
-                Log.Line(1, "!!! {0}", E.Message);
+                Log.Line(Log.Levels.Norm, "!!! {0}", E.Message);
                 Disconnect();
                 res = Connect();
                 if (res != null || conn == null)
@@ -248,7 +248,7 @@ namespace SeldeRio
                 try { res = TryDelete(req); }
                 catch (Exception E2)
                 {
-                    Log.Line(1, "!!! {0}", E2.Message);
+                    Log.Line(Log.Levels.Norm, "!!! {0}", E2.Message);
                     Disconnect();
                     res = new EgaisResponse().Error(2, "{0}", E2.Message);
                 }
@@ -262,15 +262,15 @@ namespace SeldeRio
             EgaisResponse res = null;
             OdbcCommand cmd = null;
 
-            Log.Line(4, "Delete: {0}", req.ExiseCode);
+            Log.Line(Log.Levels.Debug, "Delete: {0}", req.ExiseCode);
 
             cmd = new OdbcCommand("DELETE FROM GALVOTO_DEV.GALVOTO_BARCODE_EGAIS WHERE EXCISE_CODE=?", conn);
             cmd.Parameters.AddWithValue("@code", req.ExiseCode ?? "");
-            Log.Line(5, "{0}", cmd.CommandText);
+            Log.Line(Log.Levels.Detail, "{0}", cmd.CommandText);
             // Zero affected rows means the code was never stored or was already removed.
             if (cmd.ExecuteNonQuery() > 0) // if deleted
             { 
-                Log.Line(4, "Excise Code deleted");
+                Log.Line(Log.Levels.Debug, "Excise Code deleted");
                 res = new EgaisResponse().Success();
             }
             else
