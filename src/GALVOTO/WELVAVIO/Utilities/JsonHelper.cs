@@ -35,7 +35,6 @@ namespace GALVOTO.WELVAVIO.Utilities
             List<string> lst = new List<string>();
             string element;
             string s = Trim(str);
-            int polc = 0;   // Круглые скобки ()
             int sqrc = 0;   // Квадратные скобки []
             int curc = 0;   // Фигурные скобки {}
             int start = 0;
